@@ -2,6 +2,8 @@ using System;
 using System.Globalization;
 using System.Linq;
 
+namespace Registration.Localization;
+
 /// <summary>The plugin's two languages. Helpers take (ro, en) explicitly.</summary>
 public static class Localizer
 {
@@ -46,7 +48,7 @@ public static class Localizer
     /// <summary>
     /// The first acceptable language of an RFC 9110 Accept-Language list:
     /// comma-separated, q-weighted, the highest q wins, ties take the earlier
-    /// entry; "*" and q=0 are excluded. Malformed segments are skipped
+    /// entry; "*", q=0 and languages other than ro and en are excluded. Malformed segments are skipped
     /// silently. An absent or all-zero header yields the host's own language.
     /// </summary>
     /// <param name="acceptLanguage">The header value, possibly null.</param>
@@ -84,6 +86,8 @@ public static class Localizer
                 return (Tag: bits[0].Trim(), Q: q, Index: index);
             })
             .Where(x => x.Tag.Length > 0 && x.Tag != "*" && x.Q > 0)
+            // Only the plugin's two languages count, so "fr, ro;q=0.8" gives ro.
+            .Where(x => Normalize(x.Tag) == "ro" || x.Tag.StartsWith("en", StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(x => x.Q)
             .ThenBy(x => x.Index)
             .FirstOrDefault().Tag is { } first

@@ -87,7 +87,7 @@ public static partial class LoginLink
 
             branding.LoginDisclaimer = updated.Length == 0 ? null : updated;
             config.SaveConfiguration("branding", branding);
-            logger.LogInformation("Inregistrare: linkul de pe ecranul de conectare {0}", show ? L.T("afișat", "shown") : L.T("scos", "removed"));
+            logger.LogInformation("Inregistrare: linkul de pe ecranul de conectare {0}", show ? Localizer.Pick("afișat", "shown") : Localizer.Pick("scos", "removed"));
             return true;
         }
         catch (Exception e)

@@ -14,7 +14,7 @@ namespace Registration.Licensing;
 public sealed class LicenseController : ControllerBase
 {
     private static LicenseClient Client =>
-        LicenseGate.Client ?? throw new InvalidOperationException(L.T(
+        LicenseGate.Client ?? throw new InvalidOperationException(Localizer.Pick(
             "Licențierea nu a pornit încă.",
             "Licensing has not started yet."));
 

@@ -26,9 +26,9 @@ public static class ProxySettings
     public static ProxyTrust Current()
     {
         PluginConfiguration c = RegistrationManager.Settings;
-        // Only BehindCloudflare is set here, so this snapshot's TrustedProxies is always empty.
         return new ProxyTrust
         {
+            TrustedProxies = ProxyTrust.ParseList(c.TrustedProxies),
             BehindCloudflare = c.BehindCloudflare || EdgeShield(),
         };
     }
