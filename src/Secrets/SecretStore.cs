@@ -157,10 +157,10 @@ public sealed class SecretStore
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
         {
             this.Warning?.Invoke("fisierul secrets.enc.json nu se poate citi: " + ex.Message);
+            // Not cached, so the next call reads the file again before a Save replaces it.
+            return loaded;
         }
 
-        // An empty result after a read failure is cached too, and the next Save overwrites the
-        // unreadable file.
         return this._items = loaded;
     }
 

@@ -47,6 +47,15 @@ public class RuleTests
         Assert.Equal((true, "token"), SecretIntake.Absorb(settings, reopened, Fields, "smtp, token"));
         Assert.Equal("new", new SecretStore(folder, "srv", "p").Get("token"));
 
+        // A read that fails once, while another holds the file, loses nothing on the next Set.
+        var busy = new SecretStore(folder, "srv", "p");
+        using (File.Open(Path.Combine(folder, SecretStore.FileName), FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            Assert.Equal(string.Empty, busy.Get("token"));
+        }
+        busy.Set("smtp", "again");
+        Assert.Equal("new", busy.Get("token"));
+
         var elsewhere = new SecretStore(folder, "other-server", "p");
         string? warning = null;
         elsewhere.Warning += w => warning = w;
