@@ -38,7 +38,6 @@ public sealed class LoginButtonController : ControllerBase
     [HttpGet("LoginButton")]
     public ActionResult GetGetLoginButton([FromQuery] GetLoginButton request)
     {
-        request ??= new GetLoginButton();
         return new ActionResult { Text = LoginLink.PageUrl(RegistrationManager.Settings, this.Request) };
     }
 }

@@ -53,6 +53,7 @@ public class RuleTests
         {
             Assert.Equal(string.Empty, busy.Get("token"));
         }
+
         busy.Set("smtp", "again");
         Assert.Equal("new", busy.Get("token"));
 
