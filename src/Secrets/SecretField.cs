@@ -14,7 +14,7 @@ public static class SecretIntake
     /// Trece secretele completate sau bifate pt. stergere din config in store si le goleste in config.
     /// Returneaza: daca a schimbat ceva in store, si numele secretelor din store, separate prin virgula.
     /// </summary>
-    public static (bool Changed, string LatestValue) Absorb<TConfig>(TConfig config, SecretStore store, IEnumerable<SecretField<TConfig>> fields, string? clear)
+    public static (bool Changed, string Names) Absorb<TConfig>(TConfig config, SecretStore store, IEnumerable<SecretField<TConfig>> fields, string? clear)
     {
         bool changed = false;
         // Comma-separated names, trimmed, empty pieces dropped; matching below is case-sensitive.
