@@ -1,6 +1,4 @@
 using System;
-using Registration.Localization;
-using Registration.Storage;
 
 namespace Registration.Flow;
 

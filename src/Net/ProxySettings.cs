@@ -1,6 +1,5 @@
 using System;
 using System.Net;
-using Jellyfin.Database.Implementations.Entities;
 using Registration.Flow;
 
 namespace Registration.Net;

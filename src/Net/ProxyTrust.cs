@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Jellyfin.Database.Implementations.Entities;
-using Registration.Flow;
 
 namespace Registration.Net;
 
